@@ -152,6 +152,7 @@ namespace GeekUninstaller
                 string.IsNullOrEmpty(updateInfo.ReleaseDate) ? "未知" : updateInfo.ReleaseDate,
                 md5Tag);
             Controls.Add(lblVersionInfo);
+            lblVersionInfo.BringToFront();
 
             // ---- 更新内容标签 ----
             Label lblNotesLabel = new Label();
@@ -162,6 +163,7 @@ namespace GeekUninstaller
             lblNotesLabel.ForeColor = Color.FromArgb(60, 65, 75);
             lblNotesLabel.Text = "更新内容:";
             Controls.Add(lblNotesLabel);
+            lblNotesLabel.BringToFront();
 
             // ---- 更新内容文本框 ----
             txtNotes = new TextBox();
@@ -177,6 +179,7 @@ namespace GeekUninstaller
                 ? "无更新说明"
                 : updateInfo.ReleaseNotes;
             Controls.Add(txtNotes);
+            txtNotes.BringToFront();
 
             // ---- 底部区域 ----
             Panel bottomPanel = new Panel();
