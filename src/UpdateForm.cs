@@ -289,7 +289,8 @@ namespace GeekUninstaller
 
             string downloadedFile = null;
 
-            Task.Factory.StartNew<string>(() =>
+            // 本对话框在检查更新的后续任务中显示，Task.Factory.StartNew 会沿用界面线程的调度器，下载须放到线程池
+            Task.Run<string>(() =>
             {
                 return UpdateChecker.DownloadUpdate(updateInfo, p =>
                 {
