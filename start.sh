@@ -15,7 +15,7 @@ cp "$repo/src/bin/Release/net48/prisalia.exe" "$repo/stubs/updater.exe" "$run/"
 
 python3 "$repo/stubs/update_server.py" "$port" &
 server=$!
-trap 'kill $server' EXIT
+trap 'kill $server 2>/dev/null || true' EXIT
 
 cd "$run"
 PATH="$repo/stubs:$PATH" HOME="$run/home" MONO_REGISTRY_PATH="$run/registry" \
