@@ -82,10 +82,10 @@ namespace GeekUninstaller
             SplitContainer split = new SplitContainer();
             split.Dock = DockStyle.Fill;
             split.Orientation = Orientation.Horizontal;
-            split.SplitterDistance = 230;
             split.Panel1.Controls.Add(lstPrograms);
             split.Panel2.Controls.Add(lvResiduals);
             Controls.Add(split);
+            split.SplitterDistance = 230;
 
             // ---- 菜单 ----
             MenuStrip menu = new MenuStrip();
