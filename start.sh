@@ -13,9 +13,10 @@ mkdir -p "$run/home"
 cp "$repo/src/bin/Release/net48/prisalia.exe" "$repo/stubs/updater.exe" "$run/"
 [ -d "$run/registry" ] || cp -r "$repo/stubs/registry" "$run/registry"
 
-python3 "$repo/stubs/update_server.py" "$port" &
+HOME="$run/home" python3 "$repo/stubs/update_server.py" "$port" &
 server=$!
 trap 'kill $server 2>/dev/null || true' EXIT
+until (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; do kill -0 $server; sleep 0.2; done
 
 cd "$run"
 PATH="$repo/stubs:$PATH" HOME="$run/home" MONO_REGISTRY_PATH="$run/registry" \

@@ -24,7 +24,7 @@ namespace GeekUninstaller
         /// <summary>
         /// 更新服务器的 update.txt 地址
         /// </summary>
-        public const string UpdateInfoUrl = "http://updates.example/down/xiazai/xiezai/update.txt";
+        public const string UpdateInfoUrl = "https://updates.example/down/xiazai/xiezai/update.txt";
 
         /// <summary>
         /// 获取软件运行目录

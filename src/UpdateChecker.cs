@@ -13,7 +13,7 @@ namespace GeekUninstaller
     /// update.txt 格式 (UTF-8, 与 update.cfg 相同):
     ///   version=1.1.0      (最新版本号)
     ///   date=2026-12-01    (发布日期)
-    ///   url=http://...     (更新文件下载地址)
+    ///   url=https://...    (更新文件下载地址)
     ///   md5=...            (更新文件的 MD5, 可为空)
     ///   notes=...          (更新说明, 可重复, 每行一条)
     /// </summary>

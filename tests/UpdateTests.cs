@@ -66,14 +66,14 @@ namespace GeekUninstaller.Tests
         [Fact]
         public void CheckForUpdate_NewerVersion_ReturnsItsFieldsAndNotes()
         {
-            server.Write("update.txt", "# 注释\n\nVERSION = 9.0.0\ndate=2026-12-01\nurl=http://updates.example/down/a.exe\n" +
+            server.Write("update.txt", "# 注释\n\nVERSION = 9.0.0\ndate=2026-12-01\nurl=https://updates.example/down/a.exe\n" +
                 "md5=ABC\nnotes=第一条\nnotes=第二条\n");
 
             UpdateInfo info = UpdateChecker.CheckForUpdate();
 
             Assert.Equal("9.0.0", info.Version);
             Assert.Equal("2026-12-01", info.ReleaseDate);
-            Assert.Equal("http://updates.example/down/a.exe", info.DownloadUrl);
+            Assert.Equal("https://updates.example/down/a.exe", info.DownloadUrl);
             Assert.Equal("ABC", info.Md5);
             Assert.Equal("第一条\r\n第二条", info.ReleaseNotes);
         }
@@ -101,7 +101,7 @@ namespace GeekUninstaller.Tests
             List<DownloadProgress> reports = new List<DownloadProgress>();
 
             string file = UpdateChecker.DownloadUpdate(
-                new UpdateInfo { DownloadUrl = "http://updates.example/down/xiazai/xiezai/whole.exe", Md5 = md5 }, reports.Add);
+                new UpdateInfo { DownloadUrl = "https://updates.example/down/xiazai/xiezai/whole.exe", Md5 = md5 }, reports.Add);
 
             Assert.Equal(text, File.ReadAllText(file));
             Assert.Equal("whole.exe", Path.GetFileName(file));
@@ -117,7 +117,7 @@ namespace GeekUninstaller.Tests
             server.Write("tampered.exe", "tampered");
 
             string file = UpdateChecker.DownloadUpdate(
-                new UpdateInfo { DownloadUrl = "http://updates.example/down/xiazai/xiezai/tampered.exe", Md5 = "0123" }, null);
+                new UpdateInfo { DownloadUrl = "https://updates.example/down/xiazai/xiezai/tampered.exe", Md5 = "0123" }, null);
 
             Assert.Null(file);
             Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "tampered.exe")));
@@ -127,7 +127,7 @@ namespace GeekUninstaller.Tests
         public void DownloadUpdate_Missing_Throws()
         {
             Assert.Throws<WebException>(() => UpdateChecker.DownloadUpdate(
-                new UpdateInfo { DownloadUrl = "http://updates.example/down/xiazai/xiezai/none.exe" }, null));
+                new UpdateInfo { DownloadUrl = "https://updates.example/down/xiazai/xiezai/none.exe" }, null));
         }
 
         [Theory]
