@@ -31,7 +31,7 @@ namespace GeekUninstaller.Tests
         {
             File.Delete(SettingsPath);
             foreach (string path in new[] { Uninstall + "PrisaliaTest", Uninstall + "NoName", @"SOFTWARE\Prisalia Test App",
-                @"SOFTWARE\PrisaliaRun", @"SOFTWARE\PrisaliaData" })
+                @"SOFTWARE\PrisaliaRun", @"SOFTWARE\PrisaliaData", @"SOFTWARE\PrisaliaFile" })
                 Registry.LocalMachine.DeleteSubKeyTree(path, false);
             Registry.CurrentUser.DeleteSubKeyTree(Uninstall + "AaaTool", false);
         }
@@ -111,6 +111,8 @@ namespace GeekUninstaller.Tests
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Prisalia Test App").SetValue("Dir", "x");
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\PrisaliaRun").SetValue("Prisalia Test App", "run.exe");
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\PrisaliaData").SetValue("Path", @"C:\Prisalia Test App\a.exe");
+            Registry.LocalMachine.CreateSubKey(@"SOFTWARE\PrisaliaFile").SetValue("", "Prisalia Test App 文件");
+            Registry.LocalMachine.CreateSubKey(@"SOFTWARE\PrisaliaFile\shell").SetValue("", "open");
 
             using (MainForm form = Open())
             {
@@ -121,19 +123,21 @@ namespace GeekUninstaller.Tests
                 Click(form, "搜索注册表残留");
                 Pump(() => Status(form).StartsWith("找到"), () => Status(form));
 
-                Assert.Equal(new[] { "值名匹配", "值数据匹配", "键名匹配" },
+                Assert.Equal(new[] { "值名匹配", "值数据匹配", "值数据匹配", "键名匹配" },
                     residuals.Items.Cast<ListViewItem>().Select(i => i.SubItems[3].Text).OrderBy(t => t, StringComparer.Ordinal));
-                ListViewItem dataMatch = residuals.Items.Cast<ListViewItem>().Single(i => i.SubItems[3].Text == "值数据匹配");
+                ListViewItem dataMatch = residuals.Items.Cast<ListViewItem>().Single(i => i.SubItems[1].Text == "Path");
                 dataMatch.Checked = false;
                 Assert.False(((RegistryResidual)dataMatch.Tag).Selected);
 
                 Click(form, "删除选中残留");
 
-                Assert.Equal("已删除 2 项残留，失败 0 项", Status(form));
+                Assert.Equal("已删除 3 项残留，失败 0 项", Status(form));
                 Assert.Equal(new[] { dataMatch }, residuals.Items.Cast<ListViewItem>());
                 Assert.Null(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Prisalia Test App"));
                 Assert.Empty(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\PrisaliaRun").GetValueNames());
                 Assert.NotNull(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\PrisaliaData").GetValue("Path"));
+                Assert.Null(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\PrisaliaFile").GetValue(""));
+                Assert.NotNull(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\PrisaliaFile\shell"));
             }
         }
 

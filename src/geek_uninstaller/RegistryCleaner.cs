@@ -232,9 +232,9 @@ namespace GeekUninstaller
                 string subPath = residual.KeyPath.Substring(residual.RootHive.Length)
                     .TrimStart('\\');
 
-                if (string.IsNullOrEmpty(residual.ValueName))
+                if (residual.MatchType == "键名匹配")
                 {
-                    // 删除整个键
+                    // 删除整个键 (默认值匹配时值名也为空，只删除该值)
                     if (string.IsNullOrEmpty(subPath)) return false;
                     root.DeleteSubKeyTree(subPath, false);
                 }
