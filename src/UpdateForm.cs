@@ -247,6 +247,8 @@ namespace GeekUninstaller
             btnClose.Size = new Size(80, 30);
             btnClose.Font = new Font("Segoe UI", 9f);
             btnClose.Click += (s, e) => Close();
+            // 下载中关闭窗口 (取消) 即停止下载，不再安装
+            FormClosed += (s, e) => isDownloading = false;
 
             FlowLayoutPanel btnLeft = new FlowLayoutPanel();
             btnLeft.Dock = DockStyle.Fill;
@@ -294,6 +296,7 @@ namespace GeekUninstaller
             {
                 return UpdateChecker.DownloadUpdate(updateInfo, p =>
                 {
+                    if (!isDownloading) throw new OperationCanceledException();
                     this.Invoke(new Action(() =>
                     {
                         progressBar.Value = p.Percent;
@@ -311,6 +314,8 @@ namespace GeekUninstaller
                 });
             }).ContinueWith(t =>
             {
+                if (!isDownloading) return; // 已取消
+
                 if (t.Exception != null)
                 {
                     ResetDownloadUI();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -42,11 +43,11 @@ namespace GeekUninstaller.Tests
             return new MainForm();
         }
 
-        private static T Find<T>(Control parent) where T : Control
+        private static T Find<T>(Control parent, Func<T, bool> match = null) where T : Control
         {
             foreach (Control c in parent.Controls)
             {
-                T found = c as T ?? Find<T>(c);
+                T found = c is T && (match == null || match((T)c)) ? (T)c : Find(c, match);
                 if (found != null) return found;
             }
             return null;
@@ -162,6 +163,39 @@ namespace GeekUninstaller.Tests
                 form.Show();
                 Pump(() => UpdateSettings.AlreadyCheckedToday, () => Status(form));
             }
+        }
+
+        [Fact]
+        public void UpdateDialog_CancelDuringDownload_StopsWithoutMessageOrInstall()
+        {
+            server.Write("cancel.exe", new string('x', 2000000));
+            UpdateForm dlg = new UpdateForm(new UpdateInfo { Version = "9.0.0", DownloadUrl = "https://updates.example/down/xiazai/xiezai/cancel.exe" });
+            List<string> shown = new List<string>();
+            System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 50 };
+            closer.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f != dlg).ToList())
+                {
+                    shown.Add(f.Text);
+                    f.Close();
+                }
+            };
+            dlg.Shown += (s, e) =>
+            {
+                Find<Button>(dlg, b => b.Text == "立即更新").PerformClick();
+                Find<Button>(dlg, b => b.Text == "取消").PerformClick();
+            };
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            closer.Start();
+            dlg.ShowDialog();
+            for (int i = 0; i < 40; i++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(50);
+            }
+            closer.Stop();
+
+            Assert.Empty(shown);
         }
     }
 }
