@@ -111,13 +111,9 @@ namespace GeekUninstaller
 
                 // 绘制图标
                 int iconX = 20, iconY = 15, iconSize = 40;
-                using (var p = new System.Drawing.Drawing2D.GraphicsPath())
+                using (var b = new SolidBrush(Color.White))
                 {
-                    p.AddEllipse(iconX, iconY, iconSize, iconSize);
-                    using (var b = new SolidBrush(Color.White))
-                    {
-                        g.FillEllipse(b, iconX, iconY, iconSize, iconSize);
-                    }
+                    g.FillEllipse(b, iconX, iconY, iconSize, iconSize);
                 }
                 using (var pen = new Pen(Color.FromArgb(74, 144, 217), 3))
                 {
