@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Security.AccessControl;
 using System.Threading;
 using Microsoft.Win32;
 
@@ -64,7 +63,7 @@ namespace GeekUninstaller
                         if (key != null)
                         {
                             // 限制递归搜索深度，避免搜索时间过长
-                            SearchInKey(key, location.HiveName, string.IsNullOrEmpty(location.SubPath) ? "" : location.SubPath,
+                            SearchInKey(key, location.HiveName, location.SubPath,
                                 keywords, results, cancelToken, 0, 4);
                         }
                     }
